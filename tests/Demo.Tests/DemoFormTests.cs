@@ -87,8 +87,8 @@ namespace Demo.Tests
                 int ballColor = ((Color)Get(form, "currentColor")).ToArgb();
                 using (var bitmap = Paint(form))
                 {
-                    Assert.True(CountPixels(bitmap, c => c.ToArgb() == ballColor) > 0);
-                    Assert.True(CountPixels(bitmap, c => c.R == 255 && c.G == 105 && c.B == 180) > 0);
+                    Assert.True(HasPixel(bitmap, c => c.ToArgb() == ballColor));
+                    Assert.True(HasPixel(bitmap, c => c.R == 255 && c.G == 105 && c.B == 180));
                 }
             }
         }
@@ -228,8 +228,8 @@ namespace Demo.Tests
                     Assert.Empty(Balls(form));
                     using (var bitmap = Paint(form))
                     {
-                        Assert.True(CountPixels(bitmap, c => c.R > 200 && c.G < 160) > 0);
-                        Assert.True(CountPixels(bitmap, c => c.R < 100 && c.G > 200 && c.B > 200) > 0);
+                        Assert.True(HasPixel(bitmap, c => c.R > 200 && c.G < 160));
+                        Assert.True(HasPixel(bitmap, c => c.R < 100 && c.G > 200 && c.B > 200));
                     }
                     var clock = Stopwatch.StartNew();
                     Application.Run(form);
@@ -293,13 +293,12 @@ namespace Demo.Tests
             return bitmap;
         }
 
-        private static int CountPixels(Bitmap bitmap, Func<Color, bool> match)
+        private static bool HasPixel(Bitmap bitmap, Func<Color, bool> match)
         {
-            int count = 0;
             for (int x = 0; x < bitmap.Width; x += 2)
                 for (int y = 0; y < bitmap.Height; y += 2)
-                    if (match(bitmap.GetPixel(x, y))) count++;
-            return count;
+                    if (match(bitmap.GetPixel(x, y))) return true;
+            return false;
         }
 
         private static double Distance(object ball, string xName, string yName, float fromX, float fromY)
