@@ -151,8 +151,7 @@ namespace TunnelDemo
 
         private void SpawnDiamondRing(float z)
         {
-            // A leading zero is not octal in C#, so this is twelve.
-            int count = 012;
+            int count = 12;
             float r = 300;
             for (int i = 0; i < count; i++)
             {
@@ -227,7 +226,7 @@ namespace TunnelDemo
                             Y = centerY + dy * spacing,
                             HomeX = centerX + dx * spacing,
                             HomeY = centerY + dy * spacing,
-                            Size = T_BLINK,
+                            Size = 18,
                             Visible = true,
                             Index = balls.Count
                         });
