@@ -334,7 +334,7 @@ namespace TunnelDemo
             // stopwatch.
             if (time > T_END + 1f)
             {
-                System.Windows.Forms.Application.Exit();
+                Application.Exit();
                 return;
             }
 
@@ -442,7 +442,7 @@ namespace TunnelDemo
                     float radius = 60 + i * 3.2f;
                     // Centres the spiral vertically. With 150 balls, the offsets run from -97.5 to
                     // about +96.
-                    float yOffset = i * 1.3f - (balls.Count) * 0.65f;
+                    float yOffset = i * 1.3f - balls.Count * 0.65f;
                     balls[i].X = centerX + radius * (float)Math.Cos(angle);
                     balls[i].Y = centerY + radius * (float)Math.Sin(angle) + yOffset;
                     balls[i].Visible = true;
@@ -465,11 +465,8 @@ namespace TunnelDemo
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
             g.Clear(Color.Black);
-
-
-            Color ballColor;
 
             if (stage == 5)
             {
@@ -511,7 +508,7 @@ namespace TunnelDemo
                         SizeF textSize = g.MeasureString(text, font);
                         float x = (ClientSize.Width - textSize.Width) / 2f;
                         float y = (ClientSize.Height - textSize.Height) / 2f;
-                        int alpha = (int)(Math.Max(0, Math.Min(255, fadeCountdown * 255)));
+                        int alpha = (int)Math.Max(0, Math.Min(255, fadeCountdown * 255));
                         using (SolidBrush RaltelioTitleText = new SolidBrush(Color.FromArgb(alpha / 2, 0, 0, 0)))
                             g.DrawString(text, font, RaltelioTitleText, x + 3, y + 3);
                         using (SolidBrush RaltelioTitleTextBrush = new SolidBrush(Color.FromArgb(alpha, 255, 105, 180)))
@@ -520,7 +517,7 @@ namespace TunnelDemo
                 }
 
                 // Credits are drawn white. The colour blending also stops from stage 4.
-                ballColor = (stage == 4) ? Color.White : currentColor;
+                Color ballColor = (stage == 4) ? Color.White : currentColor;
 
                 foreach (var b in balls)
                 {
