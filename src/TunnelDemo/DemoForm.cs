@@ -22,13 +22,12 @@ namespace TunnelDemo
         private float centerY;
         private int groundY;
 
-
-    private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+        private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
         private System.Diagnostics.Stopwatch stopwatch = new System.Diagnostics.Stopwatch();
         private float lastTime = 0f;
         private float dt = 0.016f;
         private Random rnd = new Random();
-    private System.Media.SoundPlayer soundPlayer;
+        private System.Media.SoundPlayer soundPlayer;
 
         private List<Ball> balls = new List<Ball>();
 
@@ -57,15 +56,15 @@ namespace TunnelDemo
 
         private List<PointF> textPoints = new List<PointF>();
         private bool textGenerated = false;
-        // Additional variable for Thank You stage
+        // Time since the Thank you stage began
         private float stage5Timer = 0f;
 
         public DemoForm()
         {
             this.WindowState = FormWindowState.Maximized;
             this.FormBorderStyle = FormBorderStyle.None;
-                // Prevents flicker from the full repaint every tick.
-                this.DoubleBuffered = true;
+            // Prevents flicker from the full repaint every tick.
+            this.DoubleBuffered = true;
             this.KeyDown += (s, e) =>
             {
                 if (e.KeyCode == Keys.Escape) Application.Exit();
@@ -509,8 +508,8 @@ namespace TunnelDemo
                         float x = (ClientSize.Width - textSize.Width) / 2f;
                         float y = (ClientSize.Height - textSize.Height) / 2f;
                         int alpha = (int)Math.Max(0, Math.Min(255, fadeCountdown * 255));
-                        using (SolidBrush RaltelioTitleText = new SolidBrush(Color.FromArgb(alpha / 2, 0, 0, 0)))
-                            g.DrawString(text, font, RaltelioTitleText, x + 3, y + 3);
+                        using (SolidBrush RaltelioTitleShadowBrush = new SolidBrush(Color.FromArgb(alpha / 2, 0, 0, 0)))
+                            g.DrawString(text, font, RaltelioTitleShadowBrush, x + 3, y + 3);
                         using (SolidBrush RaltelioTitleTextBrush = new SolidBrush(Color.FromArgb(alpha, 255, 105, 180)))
                             g.DrawString(text, font, RaltelioTitleTextBrush, x, y);
                     }
